@@ -7,7 +7,6 @@ using System.Globalization;
 using PELTELOR.ElreVia.DeviceObject;
 using PELTELOR.ElreVia.Utilities;
 using PELTELOR.ElreVia.DeviceEditorCIP.Extensions;
-using PELTELOR.ElreVia.Controls;
 
 namespace PELTELOR.ElreVia.DeviceEditorCIP
 {
@@ -32,7 +31,8 @@ namespace PELTELOR.ElreVia.DeviceEditorCIP
         private bool _parsedIsExa;
         private uint? _parsedAssemblyInstance;
         private AssemblyType _parsedAssemblyType;
-        private string _parsedAssemblyKey;
+        // Starts apart from every key, null too, so that the first read always parses.
+        private string _parsedAssemblyKey = string.Empty;
 
         /// <summary>
         /// Gets the name of the assembly.
@@ -238,13 +238,14 @@ namespace PELTELOR.ElreVia.DeviceEditorCIP
         {
             // SSTRING carries a 1-byte length prefix and the other string types a 2-byte one. For
             // example, for STRING the bytes 03 00 41 42 43 have length 3 and text from index 2.
+            // A WSTRING's length counts its 2-byte characters, so 02 00 41 00 42 00 is "AB".
             int firstStringByteIdx = (assemParamOffset.Parameter.Datatype == CipDataType.SSTRING) ? 1 : 2;
             if ( rawValue.Length < firstStringByteIdx )
             {
                 return string.Empty;
             }
 
-            UInt16 strLength = (firstStringByteIdx == 1) ? (UInt16)rawValue[0] : BitConverter.ToUInt16( rawValue, 0 );
+            int strLength = ((firstStringByteIdx == 1) ? (UInt16)rawValue[0] : BitConverter.ToUInt16( rawValue, 0 )) * ((assemParamOffset.Parameter.Datatype == CipDataType.WSTRING) ? 2 : 1);
             // A declared length larger than the bytes present yields an empty string instead of
             // reading past the buffer.
             if ( strLength > (rawValue.Length - firstStringByteIdx) )
