@@ -36,16 +36,16 @@ namespace PELTELOR.ElreVia.DeviceEditorCIP
 
         private List<byte> _data = new List<byte>();
 
-        public EPath() : this(EPathType.PACKED)
+        public EPath()
         {
         }
 
+        /// <summary>
+        /// PACKED is the only form, so the type sets nothing.
+        /// </summary>
         public EPath(EPathType type)
         {
-            PathType = type;
         }
-
-        public EPathType PathType { get; private set; }
 
         /// <summary>
         /// The path's length in bytes.
@@ -122,7 +122,6 @@ namespace PELTELOR.ElreVia.DeviceEditorCIP
         /// </summary>
         public void Clone(EPath source)
         {
-            PathType = source.PathType;
             _data = new List<byte>(source._data);
         }
 

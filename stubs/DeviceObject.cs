@@ -65,6 +65,6 @@ namespace PELTELOR.ElreVia.DeviceObject
 
     public class Connector : IConnector
     {
-        public IParameterSet HostParameterSet { get; set; } = new ParameterSet();
+        public IParameterSet HostParameterSet { get; } = new ParameterSet();
     }
 }
