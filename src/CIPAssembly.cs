@@ -245,7 +245,7 @@ namespace PELTELOR.ElreVia.DeviceEditorCIP
                 return string.Empty;
             }
 
-            int strLength = ((firstStringByteIdx == 1) ? (UInt16)rawValue[0] : BitConverter.ToUInt16( rawValue, 0 )) * ((assemParamOffset.Parameter.Datatype == CipDataType.WSTRING) ? 2 : 1);
+            int strLength = ((firstStringByteIdx == 1) ? rawValue[0] : BitConverter.ToUInt16( rawValue, 0 )) * ((assemParamOffset.Parameter.Datatype == CipDataType.WSTRING) ? 2 : 1);
             // A declared length larger than the bytes present yields an empty string instead of
             // reading past the buffer.
             if ( strLength > (rawValue.Length - firstStringByteIdx) )
@@ -268,7 +268,7 @@ namespace PELTELOR.ElreVia.DeviceEditorCIP
                     return GetStringValueFromRawBytes( assemParamOffset, rawValue );
                 }
                 PELTELOR.ElreVia.Core.LanguageModel.ICompiledType compiledType = IECHelper.GetCompiledType( assemParamOffset.Parameter.Datatype.GetTypeClass().ToString() );
-                int compiledSize = compiledType.Size( (PELTELOR.ElreVia.Core.LanguageModel.IScope)null );
+                int compiledSize = compiledType.Size( null );
                 List<byte> paramDataBytes = new List<byte>( rawValue );
                 // The bit-extracted bytes are truncated or zero-padded to the compiled type's
                 // size, because ConvertRaw needs exactly that many bytes. A 12-bit field read into
@@ -749,17 +749,15 @@ namespace PELTELOR.ElreVia.DeviceEditorCIP
 
             // A separate copy goes into the unshrunk list, so later resizing of memberList never
             // changes it.
-            var tempcipParam = new AssemblyParameter( param, memberReference ) { ParameterName = (string)newParamName.Clone(), AssemblyBitSize = newParam.AssemblyBitSize };
+            var tempcipParam = new AssemblyParameter( param, memberReference ) { ParameterName = newParamName, AssemblyBitSize = newParam.AssemblyBitSize };
             memberReference.UnshrinkedParamList.Add( tempcipParam );
             return true;
         }
 
         private bool ResolveAssemblyMemberReference( Stack<CIPAssembly> callStack, MemberReference memberReference, List<AssemblyParameter> memberList, ref int currentBitOffset )
         {
-            UInt32 instance;
             AssemblyType type;
-            bool exa;
-            if (TryParseAssemblyKey( memberReference.Name, out instance, out type, out exa ))
+            if (TryParseAssemblyKey( memberReference.Name, out _, out type, out _ ))
             {
                 // A proxy assembly contributes nothing and counts as resolved.
                 if (type == AssemblyType.ProxyAssem)
