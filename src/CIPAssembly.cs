@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Globalization;
+using PELTELOR.ElreVia.Core.LanguageModel;
 using PELTELOR.ElreVia.DeviceObject;
 using PELTELOR.ElreVia.Utilities;
 using PELTELOR.ElreVia.DeviceEditorCIP.Extensions;
@@ -267,7 +268,7 @@ namespace PELTELOR.ElreVia.DeviceEditorCIP
                 {
                     return GetStringValueFromRawBytes( assemParamOffset, rawValue );
                 }
-                PELTELOR.ElreVia.Core.LanguageModel.ICompiledType compiledType = IECHelper.GetCompiledType( assemParamOffset.Parameter.Datatype.GetTypeClass().ToString() );
+                ICompiledType compiledType = IECHelper.GetCompiledType( assemParamOffset.Parameter.Datatype.GetTypeClass().ToString() );
                 int compiledSize = compiledType.Size( null );
                 List<byte> paramDataBytes = new List<byte>( rawValue );
                 // The bit-extracted bytes are truncated or zero-padded to the compiled type's
@@ -281,15 +282,15 @@ namespace PELTELOR.ElreVia.DeviceEditorCIP
                 {
                     paramDataBytes.Add( 0 );
                 }
-                Object rawConvertedValue = APEnvironment.LanguageModelMgr.ConvertRaw( paramDataBytes.ToArray(), compiledType, Guid.Empty, PELTELOR.ElreVia.Core.LanguageModel.ByteOrder.IntelOrder );
+                Object rawConvertedValue = APEnvironment.LanguageModelMgr.ConvertRaw( paramDataBytes.ToArray(), compiledType, Guid.Empty, ByteOrder.IntelOrder );
                 string value = "";
-                if (compiledType.Class == PELTELOR.ElreVia.Core.LanguageModel.TypeClass.Real)
+                if (compiledType.Class == TypeClass.Real)
                 {
                     // G8 and G17 give enough digits to round-trip float and double. The comma is
                     // replaced so the stored value always uses '.' whatever the current culture.
                     value = ((Single)rawConvertedValue).ToString( "G8" ).Replace( ',', '.' );
                 }
-                else if (compiledType.Class == PELTELOR.ElreVia.Core.LanguageModel.TypeClass.LReal)
+                else if (compiledType.Class == TypeClass.LReal)
                 {
                     value = ((Double)rawConvertedValue).ToString( "G17" ).Replace( ',', '.' );
                 }
