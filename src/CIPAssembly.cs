@@ -916,14 +916,14 @@ namespace PELTELOR.ElreVia.DeviceEditorCIP
             return editorAssem;
         }
 
-        public void RenameGenericParameters(String Name)
+        public void RenameGenericParameters(String name)
         {
             int i = 0;
             foreach (AssemblyParameter param in AssemblyParameters)
             {
                 if (param.IsGenericParameter)
                 {
-                    param.ParameterName = $"{Name}{i}";
+                    param.ParameterName = $"{name}{i}";
                 }
                 i++;
             }
